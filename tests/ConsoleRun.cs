@@ -27,12 +27,13 @@ namespace SpeechToTextConsole.Tests
         private readonly StringBuilder _Received = new StringBuilder();
         private int _OutputSeen, _ReceivedSeen;
         private NetworkStream _DeviceStream;
+        private Task _Listening;
 
         public ConsoleRun(bool DeviceListens = true, string Microphone = null)
         {
             _Device.Start();
             Port = ((IPEndPoint)_Device.LocalEndpoint).Port;
-            if (DeviceListens) _ = ListenAsync();
+            if (DeviceListens) _Listening = ListenAsync();
             else _Device.Stop();
             //
             ProcessStartInfo INFO = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
@@ -45,11 +46,15 @@ namespace SpeechToTextConsole.Tests
 
         public void Type(string Line) => _Console.StandardInput.WriteLine(Line);
 
+        public void EndInput() => _Console.StandardInput.Close();
+
         public void Send(string Text) => _DeviceStream.Write(Encoding.UTF8.GetBytes(Text));
 
         public void WaitForOutput(string Text) => WaitFor(_Output, ref _OutputSeen, Text);
 
         public void WaitForDevice(string Text) => WaitFor(_Received, ref _ReceivedSeen, Text);
+
+        public bool DeviceClosed() => _Listening.Wait(Timeout);
 
         public string DeviceText()
         {
@@ -72,7 +77,7 @@ namespace SpeechToTextConsole.Tests
         {
             if (!_Console.HasExited)
             {
-                try { Type("exit"); } catch (IOException) { }
+                try { Type("exit"); } catch (Exception) { }
                 if (!_Console.WaitForExit(TimeSpan.FromSeconds(10))) _Console.Kill(true);
             }
             _Device.Stop();

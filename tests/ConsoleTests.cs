@@ -1,4 +1,5 @@
 using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace SpeechToTextConsole.Tests
@@ -80,26 +81,48 @@ namespace SpeechToTextConsole.Tests
             RUN.WaitForOutput("Connected to localhost.");
             RUN.Type("disconnect");
             RUN.WaitForDevice("Bye!\n");
+            Assert.True(RUN.DeviceClosed());
             RUN.Type("status");
             RUN.WaitForOutput("Telnet Active:     No");
             Assert.Equal(0, RUN.Exit());
         }
 
         [Fact]
-        public void StartSendsRecognisedSpeechToTheDeviceAndStopCancelsIt()
+        public void EndOfInputExitsTheConsole()
+        {
+            using ConsoleRun RUN = new ConsoleRun();
+            RUN.WaitForOutput("Connected to localhost.");
+            RUN.EndInput();
+            Assert.Equal(0, RUN.WaitForExit());
+        }
+
+        [Fact]
+        public void StartSendsRecognisedSpeechToTheDeviceAndStopEndsIt()
         {
             using ConsoleRun RUN = new ConsoleRun(Microphone: SPOKEN_CARDS);
             RUN.WaitForOutput("Connected to localhost.");
             RUN.Type("trace on");
             RUN.Type("start");
             RUN.WaitForOutput("Service started.");
-            RUN.WaitForDevice("spades");
+            RUN.WaitForDevice("Hello!\neight of spades");
             RUN.WaitForOutput("spades");
             RUN.Type("status");
             RUN.WaitForOutput("Google API Active: Yes");
             RUN.Type("stop");
             RUN.WaitForOutput("Service stopped.");
-            RUN.WaitForDevice("The operation was canceled.");
+        }
+
+        [Fact]
+        public void StopDuringSpeechStillSendsWhatWasSaid()
+        {
+            using ConsoleRun RUN = new ConsoleRun(Microphone: SPOKEN_CARDS);
+            RUN.WaitForOutput("Connected to localhost.");
+            RUN.Type("start");
+            RUN.WaitForOutput("Service started.");
+            Thread.Sleep(1500);
+            RUN.Type("stop");
+            RUN.WaitForOutput("Service stopped.");
+            RUN.WaitForDevice("Hello!\neight of");
         }
 
         [Fact]

@@ -103,7 +103,8 @@ namespace SpeechToTextConsole
                 try
                 {
                     WriteCommand();
-                    LINE = Console.ReadLine();
+                    // The end of input closes the console as "exit" does.
+                    LINE = Console.ReadLine() ?? "exit";
                     ProcessCommand(LINE);
                 }
                 catch (Exception EX)
@@ -271,9 +272,9 @@ namespace SpeechToTextConsole
         {
             if (!string.IsNullOrEmpty(Value))
             {
-                // Only lower-case "on" and "off" are accepted here. Any other value leaves the
-                // trace state unchanged.
-                switch (Value)
+                // "on" and "off" are matched case-insensitively. Any other value leaves the trace
+                // state unchanged.
+                switch (Value.ToLower())
                 {
                     case "on":
                         _Trace = true;

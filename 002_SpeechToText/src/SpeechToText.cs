@@ -23,6 +23,8 @@ namespace SpeechToText
         private bool _WriteMore;
         private object _WriteLock;
         private CancellationTokenSource _CancelToken;
+        private SpeechClient.StreamingRecognizeStream _StreamingCall;
+        private Task _ResponseReaderTask;
 
         public void SetKey(string CredentialPath)
         {
@@ -60,13 +62,11 @@ namespace SpeechToText
                     {
                         foreach (StreamingRecognitionResult response in StreamingCall.ResponseStream.Current.Results)
                         {
-                            // Each result is reported once as a whole and again once per
-                            // alternative, so one result gives several callbacks.
-                            ReceivedText(response.ToString(), response.IsFinal);
-
+                            // Each alternative's transcript is reported, so one result can
+                            // give several callbacks.
                             foreach (SpeechRecognitionAlternative alternative in response.Alternatives)
                             {
-                                ReceivedText(alternative.ToString(), response.IsFinal);
+                                ReceivedText(alternative.Transcript, response.IsFinal);
                             }
                         }
                     }
@@ -102,6 +102,8 @@ namespace SpeechToText
                     }
                 };
             _WaveIn.StartRecording();
+            _StreamingCall = StreamingCall;
+            _ResponseReaderTask = responseReaderTask;
             _Started = true;
 
             // The task completes once the response stream ends or fails, not when recording stops.
@@ -124,9 +126,15 @@ namespace SpeechToText
                 }
             }
 
-            // Only cancels the reader; the streaming call is never told the request stream is
-            // complete.
-            if (_Started) _CancelToken.Cancel();
+            // The request stream is completed and the reader waited for, so the results for the
+            // last audio are still reported; then the streaming call is released.
+            if (_Started)
+            {
+                _StreamingCall.WriteCompleteAsync().Wait();
+                _ResponseReaderTask.Wait();
+                _CancelToken.Cancel();
+                _StreamingCall.Dispose();
+            }
 
 
             _Started = false;

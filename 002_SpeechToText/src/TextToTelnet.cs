@@ -25,7 +25,9 @@ namespace SpeechToText
 
         public void Connect(string Host, int Port, int Timeout)
         {
+            Client PreviousClient = _TelnetClient;
             _TelnetClient = new Client(Host, Port, CancellationToken.None);
+            PreviousClient?.Dispose();
             _Timeout = Timeout;
             _Stopped = false;
 
@@ -46,6 +48,7 @@ namespace SpeechToText
                 }
                 catch (Exception ex)
                 {
+                    _Stopped = true;
                     ReceivedText(ex.Message);
                 }
             });
@@ -54,6 +57,7 @@ namespace SpeechToText
         public void Disconnect()
         {
             _Stopped = true;
+            _TelnetClient?.Dispose();
         }
 
         public bool IsConnected()

@@ -34,7 +34,7 @@ namespace Google.Cloud.Speech.V1
         /// One streaming call: one pocketsphinx process, fed the audio on its standard input, that
         /// prints one line per utterance.
         /// </summary>
-        public class StreamingRecognizeStream
+        public class StreamingRecognizeStream : IDisposable
         {
             private Process _Recogniser;
 
@@ -56,6 +56,20 @@ namespace Google.Cloud.Speech.V1
                     });
                 }
                 else await _Recogniser.StandardInput.BaseStream.WriteAsync(Request.AudioContent.Memory);
+            }
+
+            /// <summary>
+            /// Ends the audio: the recogniser prints its last utterance and exits.
+            /// </summary>
+            public Task WriteCompleteAsync()
+            {
+                _Recogniser.StandardInput.Close();
+                return Task.CompletedTask;
+            }
+
+            public void Dispose()
+            {
+                _Recogniser.Dispose();
             }
 
             /// <summary>

@@ -9,10 +9,11 @@ using System.Threading.Tasks;
 
 namespace PrimS.Telnet
 {
-    public class Client
+    public class Client : IDisposable
     {
         private TcpClient _Tcp = new TcpClient();
         private NetworkStream _Stream;
+        private bool _Disposed;
 
         /// <summary>
         /// Connects at once, and throws when nothing listens on the host and port.
@@ -24,8 +25,8 @@ namespace PrimS.Telnet
         }
 
         /// <summary>
-        /// Returns the text that arrives within the timeout, or "" when none does. Throws when the
-        /// device has closed the connection.
+        /// Returns the text that arrives within the timeout, or "" when none does or the client is
+        /// disposed. Throws when the device has closed the connection.
         /// </summary>
         public async Task<string> ReadAsync(TimeSpan Timeout)
         {
@@ -38,18 +39,24 @@ namespace PrimS.Telnet
                 {
                     COUNT = await _Stream.ReadAsync(BUFFER, CANCEL.Token);
                 }
-                catch (OperationCanceledException)
+                catch (Exception EX) when (EX is OperationCanceledException || _Disposed)
                 {
                     return "";
                 }
             }
-            if (COUNT == 0) throw new IOException("The device closed the connection");
+            if (COUNT == 0 && !_Disposed) throw new IOException("The device closed the connection");
             return Encoding.UTF8.GetString(BUFFER, 0, COUNT);
         }
 
         public async Task WriteLine(string Text, string LineEnd)
         {
             await _Stream.WriteAsync(Encoding.UTF8.GetBytes(Text + LineEnd));
+        }
+
+        public void Dispose()
+        {
+            _Disposed = true;
+            _Tcp.Dispose();
         }
     }
 }
