@@ -27,7 +27,7 @@ namespace SpeechToTextConsole.Tests
         private readonly StringBuilder _Received = new StringBuilder();
         private int _OutputSeen, _ReceivedSeen;
         private NetworkStream _DeviceStream;
-        private Task _Listening;
+        private readonly Task _Listening;
 
         public ConsoleRun(bool DeviceListens = true, string Microphone = null)
         {
